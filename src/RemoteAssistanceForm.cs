@@ -22,8 +22,9 @@ namespace RemoteAssistance
 
 	public class RemoteAssistanceForm : Form
 	{
-		private static RASClient Anydesk	= new RASClient( "https://support.example/pomoc", "Anydesk");
-		private static RASClient _Anyplace	= new RASClient( "https://support.example/pub/AnyplaceQuickSupport.exe", "AnyplaceControl");
+		private static string RASUrl = Environment.GetEnvironmentVariable("RAS_URL") ?? "https://support.example";
+		private static RASClient Anydesk	= new RASClient( RASUrl + "/pomoc", "Anydesk");
+		private static RASClient _Anyplace	= new RASClient( RASUrl + "/pub/AnyplaceQuickSupport.exe", "AnyplaceControl");
 
 		
 		public static bool ConfirmDlg(IWin32Window parent)
@@ -64,6 +65,11 @@ namespace RemoteAssistance
 		
 		private void bwRunAssitance_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs ea)
 		{
+			if(ea.Error != null)
+			{
+				MessageBox.Show(this, ea.Error.Message, "Błąd", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				Close();
+			}
 		}
 		
 		private void bwRunAssitance_DoWork(object sender, DoWorkEventArgs ea)
