@@ -116,6 +116,15 @@ namespace RemoteAssistance
 
 		private void client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
 		{
+			if(e.Error != null)
+			{
+				InvokeEx( () =>
+				{
+					MessageBox.Show(this, "Błąd pobierania pliku: " + e.Error.Message, "Błąd", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					Close();
+				});
+				return;
+			}
 			//run
 			RunAndClose();
 		}
@@ -124,7 +133,7 @@ namespace RemoteAssistance
 		{
 			InvokeEx ( () =>
 			{
-				if(progressBar1.Maximum != e.TotalBytesToReceive || progressBar1.Style != ProgressBarStyle.Continuous)
+				if(e.TotalBytesToReceive > 0 && (progressBar1.Maximum != e.TotalBytesToReceive || progressBar1.Style != ProgressBarStyle.Continuous))
 				{
 					progressBar1.Maximum = (int)e.TotalBytesToReceive;
 					progressBar1.Style = ProgressBarStyle.Continuous;

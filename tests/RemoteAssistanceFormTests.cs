@@ -69,6 +69,24 @@ public class RemoteAssistanceFormTests
 	}
 
 	[Fact]
+	public void FailedDownloadIsNotStartedAndProgressWithoutTotalIsTaken()
+	{
+		File.Delete(Local);
+		var form = new RemoteAssistanceForm();
+		FieldInfo client = typeof(RemoteAssistanceForm).GetField("client", BindingFlags.NonPublic | BindingFlags.Instance);
+		client.SetValue(form, Activator.CreateInstance(client.FieldType, Environment.GetEnvironmentVariable("RAS_URL") + "/brak", "Anydesk"));
+		Func<string> message = Press("OK");
+		File.Delete(Log);
+		Application.Run(form);
+		Assert.StartsWith("Błąd pobierania pliku: ", message());
+		Assert.False(File.Exists(Log));
+
+		// WebClient reports -1 as the total when the server sends no Content-Length
+		object progress = Activator.CreateInstance(typeof(DownloadProgressChangedEventArgs), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { 0, null, 100L, -1L }, null);
+		typeof(RemoteAssistanceForm).GetMethod("client_DownloadProgressChanged", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new RemoteAssistanceForm(), new[] { null, progress });
+	}
+
+	[Fact]
 	public void CopyOfTheServersSizeIsKeptAnotherIsReplaced()
 	{
 		File.WriteAllBytes(Local, Served);
