@@ -37,10 +37,10 @@ public class RemoteAssistanceFormTests
 		return () => message;
 	}
 
-	static void Run()
+	static void Run(RemoteAssistanceForm form = null)
 	{
 		File.Delete(Log);
-		Application.Run(new RemoteAssistanceForm());
+		Application.Run(form ?? new RemoteAssistanceForm());
 	}
 
 	static void AssertStarted()
@@ -76,8 +76,7 @@ public class RemoteAssistanceFormTests
 		FieldInfo client = typeof(RemoteAssistanceForm).GetField("client", BindingFlags.NonPublic | BindingFlags.Instance);
 		client.SetValue(form, Activator.CreateInstance(client.FieldType, Environment.GetEnvironmentVariable("RAS_URL") + "/brak", "Anydesk"));
 		Func<string> message = Press("OK");
-		File.Delete(Log);
-		Application.Run(form);
+		Run(form);
 		Assert.StartsWith("Błąd pobierania pliku: ", message());
 		Assert.False(File.Exists(Log));
 
