@@ -24,7 +24,7 @@ namespace RemoteAssistance
 	{
 		private static string RASUrl = Environment.GetEnvironmentVariable("RAS_URL") ?? "https://support.example";
 		private static RASClient Anydesk	= new RASClient( RASUrl + "/pomoc", "Anydesk");
-		private static RASClient _Anyplace	= new RASClient( RASUrl + "/pub/AnyplaceQuickSupport.exe", "AnyplaceControl");
+		private static RASClient Anyplace	= new RASClient( RASUrl + "/pub/AnyplaceQuickSupport.exe", "AnyplaceControl");
 
 		
 		public static bool ConfirmDlg(IWin32Window parent)
@@ -32,7 +32,7 @@ namespace RemoteAssistance
 			RASClient client = Anydesk;
 			if(ModifierKeys.HasFlag(Keys.Control))
 			{
-				client = _Anyplace;
+				client = Anyplace;
 			}
 			return MessageBox.Show(parent, "Zostanie uruchomiony program " + client.displayName + ", który pozwoli na jednorazowe połączenie z Twoim pulpitem. Czy chcesz kontynuować?", "Potwierdzenie", 
 				MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
@@ -47,7 +47,7 @@ namespace RemoteAssistance
 			client = Anydesk;
 			if(ModifierKeys.HasFlag(Keys.Control))
 			{
-				client = _Anyplace;
+				client = Anyplace;
 			}
 		}
 		
