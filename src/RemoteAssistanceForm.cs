@@ -54,8 +54,8 @@ namespace RemoteAssistance
 		private void  RemoteAssistanceForm_Load(object sender, EventArgs ea)
 		{
 			BackgroundWorker bw = new BackgroundWorker();
-			bw.DoWork += bwRunAssitance_DoWork;
-			bw.RunWorkerCompleted += bwRunAssitance_RunWorkerCompleted;
+			bw.DoWork += bwRunAssistance_DoWork;
+			bw.RunWorkerCompleted += bwRunAssistance_RunWorkerCompleted;
 			bw.RunWorkerAsync();
 			
 			//marquee
@@ -63,7 +63,7 @@ namespace RemoteAssistance
 			progressBar1.MarqueeAnimationSpeed = 30;
 		}
 		
-		private void bwRunAssitance_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs ea)
+		private void bwRunAssistance_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs ea)
 		{
 			if(ea.Error != null)
 			{
@@ -72,13 +72,13 @@ namespace RemoteAssistance
 			}
 		}
 		
-		private void bwRunAssitance_DoWork(object sender, DoWorkEventArgs ea)
+		private void bwRunAssistance_DoWork(object sender, DoWorkEventArgs ea)
 		{
 			remoteSize = 0;
 			bool download = true;
 			if(File.Exists(client.localFileName))
 			{
-				//sprawdzenie, czy plik jest w takim roziamrze jak zdalny
+				//sprawdzenie, czy plik jest w takim rozmiarze jak zdalny
 				try
 				{
 					remoteSize = GetRemoteFileSize(client.url);
