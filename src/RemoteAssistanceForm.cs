@@ -97,8 +97,8 @@ namespace RemoteAssistance
 				{
 					using (var wc = new WebClient())
 					{
-						wc.DownloadProgressChanged += client_DownloadProgressChanged;
-						wc.DownloadFileCompleted += client_DownloadFileCompleted;
+						wc.DownloadProgressChanged += wc_DownloadProgressChanged;
+						wc.DownloadFileCompleted += wc_DownloadFileCompleted;
 						wc.DownloadFileAsync(new Uri(client.url), client.localFileName);
 					}
 				}
@@ -114,7 +114,7 @@ namespace RemoteAssistance
 			}
 		}
 
-		private void client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
+		private void wc_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
 		{
 			if(e.Error != null)
 			{
@@ -129,7 +129,7 @@ namespace RemoteAssistance
 			RunAndClose();
 		}
 		
-		private void client_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
+		private void wc_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
 		{
 			InvokeEx ( () =>
 			{

@@ -82,7 +82,7 @@ public class RemoteAssistanceFormTests
 
 		// WebClient reports -1 as the total when the server sends no Content-Length
 		object progress = Activator.CreateInstance(typeof(DownloadProgressChangedEventArgs), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { 0, null, 100L, -1L }, null);
-		typeof(RemoteAssistanceForm).GetMethod("client_DownloadProgressChanged", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new RemoteAssistanceForm(), new[] { null, progress });
+		typeof(RemoteAssistanceForm).GetMethod("wc_DownloadProgressChanged", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new RemoteAssistanceForm(), new[] { null, progress });
 	}
 
 	[Fact]
