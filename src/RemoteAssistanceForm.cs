@@ -133,13 +133,13 @@ namespace RemoteAssistance
 		{
 			InvokeEx ( () =>
 			{
-				if(e.TotalBytesToReceive > 0 && (progressBar1.Maximum != e.TotalBytesToReceive || progressBar1.Style != ProgressBarStyle.Continuous))
-				{
-					progressBar1.Maximum = (int)e.TotalBytesToReceive;
-					progressBar1.Style = ProgressBarStyle.Continuous;
-				}
 				if(e.TotalBytesToReceive > 0)
 				{
+					if(progressBar1.Maximum != e.TotalBytesToReceive || progressBar1.Style != ProgressBarStyle.Continuous)
+					{
+						progressBar1.Maximum = (int)e.TotalBytesToReceive;
+						progressBar1.Style = ProgressBarStyle.Continuous;
+					}
 					progressBar1.Value = (int)e.BytesReceived;
 				}	
 			});	
